@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using ElriLor.Windows.Services;
-using ElriLor.Windows.Services.Api;
+using static ElriLor.Windows.Services.Api;
 using ElriLor.Windows.UI;
 
 namespace ElriLor.Windows.Pages;

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ElriLor.Windows.Models;
 using ElriLor.Windows.Services;
-using ElriLor.Windows.Services.Api;
+using static ElriLor.Windows.Services.Api;
 using ElriLor.Windows.UI;
 
 namespace ElriLor.Windows.Pages;
@@ -200,7 +200,7 @@ public class BrowsePage : PageBase
             hasMore = Json.Bool(res, "has_more");
             foreach (var item in CatalogItem.List(res, "items"))
             {
-                var card = Cards.Card(item);
+                var card = Cards.Card(item, CardKind.Poster);
                 card.Margin = new(0, 0, 18, 26);
                 grid.Children.Add(card);
             }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using ElriLor.Windows.Services;
 using Microsoft.Web.WebView2.Core;

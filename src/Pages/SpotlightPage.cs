@@ -79,9 +79,9 @@ public sealed class SpotlightPage : PageBase
         PreviewMouseWheel += (_, e) => { Move(e.Delta < 0 ? 1 : -1); e.Handled = true; };
         PreviewKeyDown += (_, e) =>
         {
-            if (e.Key is Key.Down or Key.Right or Key.PageDown or Key.Space) { Move(1); e.Handled = true; }
-            else if (e.Key is Key.Up or Key.Left or Key.PageUp) { Move(-1); e.Handled = true; }
-            else if (e.Key == Key.Enter && Cur is { } s) { Nav.Play(s.Id); e.Handled = true; }
+            if (e.Key is System.Windows.Input.Key.Down or System.Windows.Input.Key.Right or System.Windows.Input.Key.PageDown or System.Windows.Input.Key.Space) { Move(1); e.Handled = true; }
+            else if (e.Key is System.Windows.Input.Key.Up or System.Windows.Input.Key.Left or System.Windows.Input.Key.PageUp) { Move(-1); e.Handled = true; }
+            else if (e.Key == System.Windows.Input.Key.Enter && Cur is { } s) { Nav.Play(s.Id); e.Handled = true; }
         };
         // Focus on load so the arrow keys, Space and Enter reach the PreviewKeyDown handler
         // without a click first.
@@ -168,7 +168,7 @@ public sealed class SpotlightPage : PageBase
     {
         index = i;
         var s = items[i];
-        Images.Paint(art, s.Art, width: 1600, s.PosterArt, s.Name);
+        Images.Paint(art, s.Art, decodeWidth: 1600, s.PosterArt, s.Name);
         // Ken-Burns: a slow, barely-there zoom that restarts with every title.
         var tf = new ScaleTransform(1, 1);
         art.RenderTransform = tf;
