@@ -68,7 +68,8 @@ public static class Json
 /// <summary>Where this build points and where it keeps its cookies and cache.</summary>
 public static class AppConfig
 {
-    public const string SiteUrl = "https://selnono.example/";
+    /// <summary>The environment variable ELRILOR_SITE_URL, when set, points the app at another server.</summary>
+    public static readonly string SiteUrl = Environment.GetEnvironmentVariable("ELRILOR_SITE_URL") ?? "https://selnono.example/";
     public static string MobileApi => $"{SiteUrl}api/mobile.php";
     public const string Version = "3.5.1";
     public const int Build = 11;
