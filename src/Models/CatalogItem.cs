@@ -35,11 +35,11 @@ public sealed class CatalogItem
     public JsonElement Raw { get; init; }
 
     /// <summary>How far into the title (or its episode) the viewer is, 0 to 1.</summary>
-    public double Progress => Duration > 0 ? Math.Clamp((double)Position / Duration, 0, 1) : 0;
+    public double Progress => Fraction(Position, Duration);
     public bool HasProgress => Position > 0 || Finished;
     public bool ShowProgress => Progress > 0 && !Finished;
     public string ProgressText => Finished ? "Watched"
-        : Duration > 0 ? $"{Math.Max(1, (int)Math.Round((Duration - Position) / 60.0))} min left"
+        : Duration > 0 ? MinutesLeft(Position, Duration)
         : Position > 0 ? "Started" : "";
     /// <summary>"S1 · E3" for an episode in progress; empty for a movie.</summary>
     public string EpisodeTag => Season > 0 && Episode > 0 ? $"S{Season} · E{Episode}" : "";
@@ -51,6 +51,9 @@ public sealed class CatalogItem
         Runtime, RatingText.Length > 0 ? "★ " + RatingText : ""
     }.Where(s => s.Length > 0));
     public string ShortMeta => string.Join(" · ", new[] { Year, IsSeries ? "Series" : "Movie" }.Where(s => s.Length > 0));
+
+    internal static double Fraction(int position, int duration) => duration > 0 ? Math.Clamp((double)position / duration, 0, 1) : 0;
+    internal static string MinutesLeft(int position, int duration) => $"{Math.Max(1, (int)Math.Round((duration - position) / 60.0))} min left";
 
     public static CatalogItem From(JsonElement o)
     {

@@ -27,9 +27,9 @@ public sealed class EpisodeModel
             Number = Json.Int(o, "number"),
             Name = Json.Str(o, "title"),
             Watched = watched,
-            Progress = duration > 0 ? Math.Clamp((double)position / duration, 0, 1) : 0,
+            Progress = CatalogItem.Fraction(position, duration),
             State = watched ? "Watched"
-                : position > 0 && duration > 0 ? $"{Math.Max(1, (int)Math.Round((duration - position) / 60.0))} min left"
+                : position > 0 && duration > 0 ? CatalogItem.MinutesLeft(position, duration)
                 : minutes > 0 ? $"{minutes} min" : "",
         };
     }
