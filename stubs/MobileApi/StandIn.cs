@@ -140,7 +140,7 @@ sealed class Site
             "catalog" => CatalogPageOf(s.User, p),
             "title" => TitleData(s.User, Find(p)),
             "trailer" => new JsonObject { ["trailer"] = Find(p).Trailer },
-            "people" => new JsonObject { ["cast"] = Find(p).Cast.DeepClone(), ["crew"] = Find(p).Crew.DeepClone() },
+            "people" => People(Find(p)),
             "episodes" => Episodes(s.User, Find(p), Int(p, "season")),
             "library" => Library(Need(s)),
             "watchlist" => SetSaved(Need(s), Find(p), Str(p, "saved") == "1"),
@@ -357,6 +357,8 @@ sealed class Site
         o["people_pending"] = false;
         return o;
     }
+
+    static JsonObject People(Entry t) => new() { ["cast"] = t.Cast.DeepClone(), ["crew"] = t.Crew.DeepClone() };
 
     JsonObject Episodes(Account? a, Entry t, int season)
     {
