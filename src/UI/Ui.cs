@@ -77,17 +77,23 @@ public static class Ui
 
     public static void Label(Button b, string text)
     {
-        if (b.Content is not Panel { Children: [TextBlock glyph, TextBlock label] }) return;
+        if (b.Content is not Panel { Children: [TextBlock icon, TextBlock label] }) return;
         label.Text = text;
-        label.Visibility = text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-        glyph.Margin = new Thickness(0, 0, text.Length > 0 ? 8 : 0, 0);
+        Fit(icon, label);
     }
 
     public static void Glyph(Button b, string glyph)
     {
         if (b.Content is not Panel { Children: [TextBlock icon, TextBlock label] }) return;
         icon.Text = glyph;
-        icon.Visibility = glyph.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        Fit(icon, label);
+    }
+
+    /// <summary>An empty icon or label takes no room, and the gap between them shows only when both do.</summary>
+    private static void Fit(TextBlock icon, TextBlock label)
+    {
+        icon.Visibility = icon.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        label.Visibility = label.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         icon.Margin = new Thickness(0, 0, label.Text.Length > 0 ? 8 : 0, 0);
     }
 
