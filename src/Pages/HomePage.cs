@@ -234,7 +234,7 @@ public sealed class HomePage : PageBase
         var art = new Border { CornerRadius = new(20) };
         Images.Paint(art, t.Art, 1400, t.PosterArt, t.Name);
         grid.Children.Add(art);
-        grid.Children.Add(new Border { CornerRadius = new(20), Background = Ui.SideScrim() });
+        grid.Children.Add(new Border { CornerRadius = new(20), Background = Ui.SideScrim(), IsHitTestVisible = false });
         var meta = Ui.Text(t.Meta, 14, "Soft");
         meta.Margin = new(0, 8, 0, 0);
         var desc = Ui.Text(t.Description, 15, "Soft", italic: true);

@@ -142,7 +142,7 @@ public static class Cards
         var fadeL = BuildFade(false); var fadeR = BuildFade(true);
         Container.Children.Add(fadeL); Container.Children.Add(fadeR);
 
-        var left = BuildArrow("", -1); var right = BuildArrow("", 1);
+        var left = BuildArrow("\uE76B", -1); var right = BuildArrow("\uE76C", 1);
         Container.Children.Add(left); Container.Children.Add(right);
 
         void UpdateNavigation()
