@@ -251,7 +251,8 @@ public sealed class Api
             {
                 await EnsureBootAsync();
                 var data = await SendAsync(action, p, false);
-                if (ShouldStore(action, data)) WriteCache(file, data);
+                // As in GetAsync, the path is worked out again in case the reply changed the account.
+                if (ShouldStore(action, data)) WriteCache(CacheFile(action, p), data);
             }
             catch { /* refreshed silently; the stale copy stays on screen */ }
         });
@@ -310,8 +311,10 @@ public sealed class Api
         if (!root.TryGetProperty("ok", out var ok) || ok.ValueKind != JsonValueKind.True)
         {
             var msg = Json.Str(root, "error", $"Request failed (HTTP {code}).");
-            // A 401 signs the client out locally and forces a new bootstrap on the next call.
-            if (code == 401) { User = null; csrf = ""; } // sign-in expired → guest mode
+            // A 401 signs the client out locally and forces a new bootstrap on the next call. The
+            // user key turns to guest before the token is dropped, so the old account's cached
+            // pages are not served to the guest.
+            if (code == 401) { User = null; _ = UserKey; csrf = ""; } // sign-in expired → guest mode
             if (code == 403) csrf = "";      // stale token → next call re-bootstraps
             throw new ApiException(msg, code);
         }

@@ -177,12 +177,31 @@ public sealed class ApiTests(Server server)
     }
 
     [Fact]
-    public async Task A_401_signs_the_app_out()
+    public async Task A_401_signs_the_app_out_and_leaves_the_account_s_cached_pages_to_it()
     {
         await SignUp();
+        await A.PostAsync("watchlist", new() { ["id"] = "5", ["saved"] = "1" });
+        Assert.True(CatalogItem.From(await A.GetAsync("title", new() { ["id"] = "5" })).Saved);
         await server.StartAsync();
         var e = await Assert.ThrowsAsync<ApiException>(() => A.GetAsync("library"));
         Assert.Equal((401, false), (e.Status, A.SignedIn));
+        Assert.False(CatalogItem.From(await A.GetAsync("title", new() { ["id"] = "5" })).Saved);
+    }
+
+    [Fact]
+    public async Task A_refresh_that_finds_the_sign_in_gone_stores_the_reply_as_the_guest_s()
+    {
+        await SignUp();
+        await A.PostAsync("watchlist", new() { ["id"] = "3", ["saved"] = "1" });
+        Assert.True(CatalogItem.From(await A.GetAsync("title", new() { ["id"] = "3" })).Saved);
+
+        // The app's next start answers from the account's cache, and its refresh finds no sign-in
+        // (the restored cookies are secure ones, which plain http doesn't send).
+        var next = (Api)Activator.CreateInstance(typeof(Api), true)!;
+        Assert.True(CatalogItem.From(await next.GetAsync("title", new() { ["id"] = "3" })).Saved);
+        var titles = Path.Combine(AppConfig.DataDir, "cache", "api", "title");
+        for (var i = 0; i < 100 && Directory.GetFiles(titles, "guest_id3_*").Length == 0; i++) await Task.Delay(50);
+        Assert.True(CatalogItem.From(await A.GetAsync("title", new() { ["id"] = "3" })).Saved);
     }
 
     [Fact]
