@@ -107,7 +107,7 @@ public sealed class AccountPage : PageBase
 
             // Switching into registration is offered only while registration is open. The way back
             // to sign-in stays available even when it is closed.
-            if (!register || Shared.RegistrationOpen)
+            if (register || Shared.RegistrationOpen)
             {
                 var toggle = Ui.Flat(register ? "Already have an account? Sign in" : "New here? Create an account",
                     () => { register = !register; Render(); return Task.CompletedTask; });
