@@ -457,8 +457,9 @@ public sealed class PlayerPage : PageBase
             "#next b{display:block;font-size:12px;letter-spacing:.14em;color:#F2B84B;margin-bottom:10px}#next button{font:inherit;font-weight:700;border:0;border-radius:10px;padding:10px 16px;cursor:pointer;margin-right:8px}" +
             "#go{background:#F2B84B;color:#1A1204}#stay{background:rgba(255,255,255,.1);color:#F4EFE4}" +
             "</style></head><body>" +
-            // controlslist keeps the video element's own fullscreen button out of the bar.
-            $"<video id='v' controls autoplay playsinline controlslist='nofullscreen nodownload' disablepictureinpicture{(hls ? "" : " src=\"" + E(url) + "\"")}>{track}</video>" +
+            // controlslist keeps the video element's own fullscreen button out of the bar. With a
+            // subtitle track the video asks for CORS, or the track from another origin won't load.
+            $"<video id='v' controls autoplay playsinline controlslist='nofullscreen nodownload' disablepictureinpicture{(track.Length > 0 ? " crossorigin='anonymous'" : "")}{(hls ? "" : " src=\"" + E(url) + "\"")}>{track}</video>" +
             "<div id='load'><div class='stack'><div class='track'></div><div class='ring'></div><div class='glyph'></div></div><div id='lt'>" + E(loaderTitle.Text) + "</div><div id='ls'>LOADING</div></div>" +
             "<div id='toast'></div>" +
             "<div id='next'><b>UP NEXT</b><button id='go'>Next episode</button><button id='stay'>Stay</button></div>" +
