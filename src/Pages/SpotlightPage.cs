@@ -99,10 +99,11 @@ public sealed class SpotlightPage : PageBase
         Busy(true);
         await LoadMore();
         Busy(false);
-        // The retry runs LoadAsync again, and with hasMore still true it requests the next page
-        // number, not page 0 again.
+        // The retry runs LoadAsync again from page 0, so an empty first page doesn't leave
+        // hasMore false for good.
         if (items.Count == 0)
         {
+            page = 0; hasMore = true;
             ShowError("Nothing in the spotlight yet", "Titles with artwork appear here once they are published.", LoadAsync, "Refresh");
             return;
         }
