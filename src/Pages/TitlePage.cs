@@ -46,6 +46,8 @@ public sealed class TitlePage : PageBase
             // Errors while removing the view are swallowed; the references are cleared and the
             // toggle is hidden either way, so the page ends up with no trailer.
             if (trailerView != null && trailerView.Parent is Panel slot) slot.Children.Remove(trailerView);
+            // Disposing the view releases its browser as well.
+            (trailerView as IDisposable)?.Dispose();
         }
         catch { }
         trailerView = null;
@@ -59,6 +61,7 @@ public sealed class TitlePage : PageBase
     readonly StackPanel peopleRow = new() { Orientation = Orientation.Horizontal };
     readonly TextBlock credits = Ui.Text("", 14d, "Muted", null, true);
     string trailerKey = "";
+    bool trailerSkipped;
     bool trailerMuted = true;
     /// <summary>Heights re-clamp to the live page each layout pass, not just at construction.</summary>
     public TitlePage(int id, CatalogItem? preview)
@@ -334,6 +337,9 @@ public sealed class TitlePage : PageBase
         var slot = headerGrid.Children.OfType<Grid>().FirstOrDefault(g => Equals(g.Tag, "trailer-slot")); if (slot is null) return;
         /// <summary>Delayed so quick hops between pages don't stack WebView2 spin-ups.</summary>
         await Task.Delay(1400);
+        // Trailers turned off, or the page left, during the wait: no view is made. Showing starts
+        // a trailer skipped that way when the page comes back.
+        if (trailersDisabled || !IsVisible) { trailerSkipped = !trailersDisabled; return; }
         try
         {
             if (MakeTrailerView() is not { } fw) return;
@@ -397,7 +403,11 @@ public sealed class TitlePage : PageBase
     /// <summary>Nav hides the page on a player push and shows it on Back; the trailer pauses and
     /// resumes with it.</summary>
     public override void Hidden() => PauseTrailer();
-    public override void Showing() => trailerCore?.ExecuteScriptAsync("cmd('playVideo')");
+    public override void Showing()
+    {
+        if (trailerSkipped) { trailerSkipped = false; var key = trailerKey; trailerKey = ""; SetTrailer(key); }
+        trailerCore?.ExecuteScriptAsync("cmd('playVideo')");
+    }
     void PaintButtons()
     {
         if (t is null || save is null || like is null) return;
