@@ -364,7 +364,14 @@ public sealed class MainWindow : Window
         current?.Hidden();
         var previous = history.Pop();
         try { Mount(previous); }
-        catch (Exception e) { Toast($"Couldn’t go back: {e.Message}"); return; }
+        catch (Exception e)
+        {
+            // As in Show: the page that was on screen is put back, and so is the history entry.
+            history.Push(previous);
+            if (current != null) { try { Mount(current); } catch { } }
+            Toast($"Couldn’t go back: {e.Message}");
+            return;
+        }
         current = previous;
         Ui.FadeIn(current, 160);
         _ = current.ShownAsync();
@@ -756,16 +763,18 @@ public sealed class MainWindow : Window
 
     // ── Toast ───────────────────────────────────────────────────────────────
 
+    private int toastGen;
+
     public async void Toast(string text)
     {
         toastText.Text = text;
         toast.BeginAnimation(UIElement.OpacityProperty,
             new System.Windows.Media.Animation.DoubleAnimation(1, TimeSpan.FromMilliseconds(160)));
-        // The text doubles as a token. A newer toast replaces the text, so only the latest message
-        // fades out, and it still gets its full 2.6 s.
-        var stamp = text;
+        // Each toast takes a new number, so only the latest message fades out, and it still gets
+        // its full 2.6 s even when it repeats the text of the one before.
+        var stamp = ++toastGen;
         await Task.Delay(2600);
-        if (toastText.Text == stamp)
+        if (toastGen == stamp)
             toast.BeginAnimation(UIElement.OpacityProperty,
                 new System.Windows.Media.Animation.DoubleAnimation(0, TimeSpan.FromMilliseconds(300)));
     }
