@@ -135,6 +135,6 @@ public sealed class AccountPage : PageBase
 
         col.Children.Add(new Border { Height = 1, Background = Ui.GetBrush("Line"), Margin = new(0, 36, 0, 18) });
         col.Children.Add(Ui.Section("About"));
-        col.Children.Add(Ui.Text("Version 3.5.1", 14, "Muted"));
+        col.Children.Add(Ui.Text($"Version {AppConfig.Version}", 14, "Muted"));
     }
 }

@@ -150,7 +150,7 @@ public class BrowsePage : PageBase
         grid.Children.Clear();
         for (int i = 0; i < 14; i++)
         {
-            var sk = Ui.SkeletonCard(190, 285);
+            var sk = Ui.SkeletonCard(Cards.PosterW, Cards.PosterH);
             sk.Margin = new(0, 0, 18, 26);
             grid.Children.Add(sk);
         }

@@ -150,7 +150,7 @@ public sealed class HomePage : PageBase
             var row = new StackPanel { Orientation = Orientation.Horizontal };
             for (var i = 0; i < 9; i++)
             {
-                var c = Ui.SkeletonCard(190, 285);
+                var c = Ui.SkeletonCard(Cards.PosterW, Cards.PosterH);
                 c.Margin = new(0, 0, 16, 0);
                 row.Children.Add(c);
             }

@@ -29,7 +29,7 @@ public static class Images
 
     static Images()
     {
-        http.DefaultRequestHeaders.UserAgent.ParseAdd("ElriLorWindows/3.5.1");
+        http.DefaultRequestHeaders.UserAgent.ParseAdd(AppConfig.UserAgent);
         try { Directory.CreateDirectory(diskDir); } catch { }
         Task.Run(PruneDisk);
     }

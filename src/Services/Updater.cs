@@ -25,9 +25,9 @@ public static class Updater
         {
             if (!File.Exists(RequiredFile)) return null;
             var ri = JsonSerializer.Deserialize<UpdateInfo>(File.ReadAllText(RequiredFile));
-            // A saved required release at or below the installed build 11 is already satisfied, so
+            // A saved required release at or below the installed build is already satisfied, so
             // the file is removed.
-            if (ri is null || ri.Build <= 11) { File.Delete(RequiredFile); return null; }
+            if (ri is null || ri.Build <= AppConfig.Build) { File.Delete(RequiredFile); return null; }
             return ri;
         }
         catch { return null; }
@@ -42,7 +42,7 @@ public static class Updater
         busy = true;
         try
         {
-            var n = await Api.Shared.GetAsync("app_release", new() { ["platform"] = Platform, ["installed"] = 11.ToString() });
+            var n = await Api.Shared.GetAsync("app_release", new() { ["platform"] = Platform, ["installed"] = AppConfig.Build.ToString() });
             last = DateTime.UtcNow;
             if (Json.Obj(n, "update") is not { } u) return (null, false);
             var release = Json.Obj(u, "release");
