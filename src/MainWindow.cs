@@ -573,10 +573,10 @@ public sealed class MainWindow : Window
     /// window.
     private async Task CheckUpdates(bool force)
     {
-        // force is true on startup and false on each activation. A result marked current removes
-        // any required-update screen that was shown from saved state.
-        var (u, current) = await Updater.CheckAsync(force);
-        if (current) HideUpdateBlock();
+        // force is true on startup and false on each activation. A release that is no longer
+        // required removes any required-update screen that was shown from saved state.
+        var (u, wasRequired) = await Updater.CheckAsync(force);
+        if (wasRequired) HideUpdateBlock();
         if (u != null) ShowUpdate(u);
     }
 

@@ -212,8 +212,8 @@ public sealed class TitlePage : PageBase
         var stats = new List<string>();
         // The percent is shown only when there is at least one up or down vote, so a title with no
         // votes never shows "0% liked it".
-        if (Json.Obj(d, "likes") is { } lk2 && Json.Int(lk2, "up", 0) + Json.Int(lk2, "down", 0) > 0)
-            stats.Add($"{Json.Int(lk2, "percent", 0)}% liked it");
+        if (Json.Obj(d, "likes") is { } likes && Json.Int(likes, "up", 0) + Json.Int(likes, "down", 0) > 0)
+            stats.Add($"{Json.Int(likes, "percent", 0)}% liked it");
         if (Json.Int(d, "new_episodes", 0) > 0) stats.Add($"{Json.Int(d, "new_episodes", 0)} new episodes");
         if (Json.Bool(d, "is_new")) stats.Add("New on SelnoNo");
         if (stats.Count > 0)
@@ -314,8 +314,8 @@ public sealed class TitlePage : PageBase
             var card = new Border { Background = Ui.GetBrush("Surface"), BorderBrush = Ui.GetBrush("Line"), BorderThickness = new(1), CornerRadius = new(14), Padding = new(18), Margin = new(0, 0, 0, 12), MaxWidth = 900, HorizontalAlignment = HorizontalAlignment.Left };
             var sp = new StackPanel();
             sp.Children.Add(Ui.Row(12d, [Ui.Text(Json.Str(x, "name", ""), 15d, "Text", FontWeights.Bold, false), Ui.Text("★ " + Json.Str(x, "rating", "") + "/10", 14d, "Gold", FontWeights.Bold, false)]));
-            var body2 = Ui.Text(Json.Str(x, "body", ""), 14d, "Soft", null, true); body2.Margin = new(0, 8, 0, 0);
-            sp.Children.Add(body2); card.Child = sp; body.Children.Add(card);
+            var reviewText = Ui.Text(Json.Str(x, "body", ""), 14d, "Soft", null, true); reviewText.Margin = new(0, 8, 0, 0);
+            sp.Children.Add(reviewText); card.Child = sp; body.Children.Add(card);
         }
     }
 

@@ -42,9 +42,9 @@ public static class Updater
         busy = true;
         try
         {
-            var n = await Api.Shared.GetAsync("app_release", new() { ["platform"] = Platform, ["installed"] = AppConfig.Build.ToString() });
+            var res = await Api.Shared.GetAsync("app_release", new() { ["platform"] = Platform, ["installed"] = AppConfig.Build.ToString() });
             last = DateTime.UtcNow;
-            if (Json.Obj(n, "update") is not { } u) return (null, false);
+            if (Json.Obj(res, "update") is not { } u) return (null, false);
             var release = Json.Obj(u, "release");
 
             if (Json.Bool(u, "required") && release is { } rel)

@@ -129,37 +129,37 @@ public static class Cards
         var track = new StackPanel { Orientation = Orientation.Horizontal };
         for (int i = 0; i < items.Count; i++) track.Children.Add(Card(items[i], kind, i + 1));
 
-        var Scroller = new ScrollViewer
+        var scroller = new ScrollViewer
         {
             HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Content = track,
             Padding = new Thickness(14, 20, 14, 20), Margin = new Thickness(-14, -20, -14, -20) // room for card lift
         };
-        Ui.ForwardWheel(Scroller);
+        Ui.ForwardWheel(scroller);
 
-        var Container = new Grid();
-        Container.Children.Add(Scroller);
+        var container = new Grid();
+        container.Children.Add(scroller);
         var fadeL = BuildFade(false); var fadeR = BuildFade(true);
-        Container.Children.Add(fadeL); Container.Children.Add(fadeR);
+        container.Children.Add(fadeL); container.Children.Add(fadeR);
 
         var left = BuildArrow("\uE76B", -1); var right = BuildArrow("\uE76C", 1);
-        Container.Children.Add(left); Container.Children.Add(right);
+        container.Children.Add(left); container.Children.Add(right);
 
         void UpdateNavigation()
         {
-            bool more = Scroller.HorizontalOffset > 1, moreR = Scroller.HorizontalOffset < Scroller.ScrollableWidth - 1;
-            double show = Container.IsMouseOver ? 1 : 0.7;
-            left.Opacity = more ? show : 0; left.IsHitTestVisible = more;
+            bool moreL = scroller.HorizontalOffset > 1, moreR = scroller.HorizontalOffset < scroller.ScrollableWidth - 1;
+            double show = container.IsMouseOver ? 1 : 0.7;
+            left.Opacity = moreL ? show : 0; left.IsHitTestVisible = moreL;
             right.Opacity = moreR ? show : 0; right.IsHitTestVisible = moreR;
-            fadeL.Opacity = more ? 1 : 0; fadeR.Opacity = moreR ? 1 : 0;
+            fadeL.Opacity = moreL ? 1 : 0; fadeR.Opacity = moreR ? 1 : 0;
         }
 
-        Container.MouseEnter += (_, __) => UpdateNavigation();
-        Container.MouseLeave += (_, __) => UpdateNavigation();
-        Scroller.ScrollChanged += (_, __) => UpdateNavigation();
-        Scroller.SizeChanged += (_, __) => UpdateNavigation();
+        container.MouseEnter += (_, __) => UpdateNavigation();
+        container.MouseLeave += (_, __) => UpdateNavigation();
+        scroller.ScrollChanged += (_, __) => UpdateNavigation();
+        scroller.SizeChanged += (_, __) => UpdateNavigation();
 
-        outer.Children.Add(Container);
+        outer.Children.Add(container);
         return outer;
 
         Border BuildFade(bool right)
@@ -189,7 +189,7 @@ public static class Cards
                 Background = new SolidColorBrush(Color.FromArgb(230, 16, 17, 21)),
                 Margin = new Thickness(dir < 0 ? -10 : 0, 0, dir > 0 ? -10 : 0, kind == CardKind.Wide ? 0 : 40)
             };
-            b.Click += (_, __) => Smooth(Scroller, Scroller.HorizontalOffset + dir * Math.Max(400, Scroller.ViewportWidth * 0.8));
+            b.Click += (_, __) => Smooth(scroller, scroller.HorizontalOffset + dir * Math.Max(400, scroller.ViewportWidth * 0.8));
             return b;
         }
     }
