@@ -16,7 +16,7 @@ namespace ElriLor.Windows.Services;
 
 /// <summary>
 /// Two-tier image cache (memory + disk under the app data dir's cache\img) + decoded-at-size
-/// bitmaps so scrolling a grid never re-downloads. Disk tier LRU-pruned to 500 MB (v3.5 cap).
+/// bitmaps so scrolling a grid never re-downloads. Disk tier LRU-pruned to 500 MB.
 /// </summary>
 public static class Images
 {
@@ -173,7 +173,7 @@ public static class Images
         }
     }
 
-    /// <summary>Paint a poster Border (v3.5 PosterTile). Decodes at the bucketed width.
+    /// <summary>Paint a poster Border. Decodes at the bucketed width.
     /// Cell with no poster → title gradient. Lookups re-check their tag after `await`;
     /// cache hits paint instantly with no animation; loading shows a gold ring,
     /// faded out once the image lands.</summary>
@@ -240,9 +240,9 @@ public static class Images
     /// </summary>
     private static int Bucket(int w) => w <= 240 ? 240 : w <= 480 ? 480 : w <= 960 ? 960 : 1600;
 
-    // ── Dependable covers (v3.5) ───────────────────────────────────────
+    // ── Dependable covers ─────────────────────────────────────────────
 
-    /// <summary>Deterministic saturated hero gradient per title hue (v3.5 heroFallbackCover parity) —
+    /// <summary>Deterministic saturated hero gradient per title hue —
     /// a dead poster must never show a flat grey box.</summary>
     public static WBrush TitleGradient(string? title)
     {

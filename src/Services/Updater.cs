@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace ElriLor.Windows.Services;
 
-/// <summary>In-app update check (v3.5): reads the server's `update` envelope, remembers a
+/// <summary>In-app update check: reads the server's `update` envelope, remembers a
 /// required release until a newer build is installed.</summary>
 public sealed record UpdateInfo(bool Required, string Version, int Build, string Notes, string Size, string DownloadUrl, string PageUrl);
 
@@ -95,7 +95,7 @@ public static class Updater
         catch { return false; }
     }
 
-    /// <summary>One tidy plain-text line per release-note line (v3.5), prefixes cleaned.</summary>
+    /// <summary>One tidy plain-text line per release-note line, prefixes cleaned.</summary>
     public static IEnumerable<string> NoteLines(string notes)
     {
         foreach (string raw in notes.Split('\n'))
