@@ -800,7 +800,7 @@ public sealed class MainWindow : Window
             : new SolidColorBrush(Color.FromArgb(36, 242, 184, 75));
     }
 
-    private static string PlacementFile => System.IO.Path.Combine(ElriLor.Windows.Services.AppConfig.DataDir, "window.txt");
+    private static string PlacementFile => System.IO.Path.Combine(AppConfig.DataDir, "window.txt");
 
     private void RestorePlacement()
     {

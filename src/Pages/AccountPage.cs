@@ -13,8 +13,7 @@ public sealed class AccountPage : PageBase
 
     public AccountPage()
     {
-        var scroll = new ScrollViewer { Content = col, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        Body = scroll;
+        Body = new ScrollViewer { Content = col, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     /// <summary>

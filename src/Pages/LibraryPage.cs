@@ -32,9 +32,9 @@ public sealed class LibraryPage : PageBase
         if (!Api.Shared.SignedIn)
         {
             col.Children.Add(Text("Sign in to keep a list, resume where you left off and see your history.", 16, "Muted", wrap: true)
-                .Set(e => { e.Margin = new Thickness(0, 14, 0, 18); e.MaxWidth = 560; e.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; }));
+                .Set(e => { e.Margin = new Thickness(0, 14, 0, 18); e.MaxWidth = 560; e.HorizontalAlignment = HorizontalAlignment.Left; }));
             col.Children.Add(Primary("Sign in", () => { Nav.Window?.SelectTab("account"); return Task.CompletedTask; }, "\uE77B")
-                .Set(e => e.HorizontalAlignment = System.Windows.HorizontalAlignment.Left));
+                .Set(e => e.HorizontalAlignment = HorizontalAlignment.Left));
             // Signed-out viewers get only the prompt and button; the library request is never
             // made.
             return;

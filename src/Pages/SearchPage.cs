@@ -1,4 +1,3 @@
-using Microsoft.Web.WebView2.Core;
 using ElriLor.Windows.UI;
 using System;
 using System.Windows;

@@ -72,8 +72,7 @@ public sealed class TitlePage : PageBase
         // still alive.
         live.RemoveAll(w => !w.TryGetTarget(out _));
         live.Add(new(this));
-        var sv = new ScrollViewer { Content = col, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        Body = sv;
+        Body = new ScrollViewer { Content = col, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         // The header is rebuilt from scratch by Build, so headerGrid always points at the current
         // header. Before the first Build it is null and resizes are ignored.
         SizeChanged += (_, e) => { if (headerGrid is not null) headerGrid.Height = HeaderHeight(e.NewSize.Height); };
@@ -91,7 +90,7 @@ public sealed class TitlePage : PageBase
         // gives a 739.6px header.
         var header = new Grid { Height = HeaderHeight(ActualHeight > 0 ? ActualHeight : 860d), ClipToBounds = true };
         var art = new Border();
-        if (t is not null) Services.Images.Paint(art, t.Art, 1600, t.PosterArt, t.Name);
+        if (t is not null) Images.Paint(art, t.Art, 1600, t.PosterArt, t.Name);
         else art.Background = Ui.Loading();
         header.Children.Add(art);
         header.Children.Add(new Border { Background = Ui.SideScrim() });
@@ -122,7 +121,7 @@ public sealed class TitlePage : PageBase
         text.Children.Add(buttons);
         header.Children.Add(text);
         Border post;
-        if (t is not null) { post = new() { Width = 250, Height = 375, CornerRadius = new(16) }; Services.Images.Paint(post, t.PosterArt, 500, t.Backdrop, t.Name); }
+        if (t is not null) { post = new() { Width = 250, Height = 375, CornerRadius = new(16) }; Images.Paint(post, t.PosterArt, 500, t.Backdrop, t.Name); }
         else post = Ui.Skeleton(250d, 375d, 16d);
         post.HorizontalAlignment = HorizontalAlignment.Left;
         post.VerticalAlignment = VerticalAlignment.Bottom;
@@ -136,7 +135,7 @@ public sealed class TitlePage : PageBase
         // The skeleton is built only on an empty column, so a reload after a failure keeps
         // whatever is already shown.
         if (col.Children.Count == 0) BuildPreview();
-        data = await Services.Api.Shared.GetAsync("title", new() { ["id"] = id.ToString() });
+        data = await Api.Shared.GetAsync("title", new() { ["id"] = id.ToString() });
         Busy(false);
         HideError();
         t = CatalogItem.From(data);
@@ -148,9 +147,9 @@ public sealed class TitlePage : PageBase
         // creates.
         SetTrailer(Json.Str(data, "trailer", ""));
         if (Json.Bool(data, "trailer_pending"))
-        { try { SetTrailer(Json.Str(await Services.Api.Shared.GetAsync("trailer", new() { ["id"] = id.ToString() }), "trailer", "")); } catch (ApiException) { } }
+        { try { SetTrailer(Json.Str(await Api.Shared.GetAsync("trailer", new() { ["id"] = id.ToString() }), "trailer", "")); } catch (ApiException) { } }
         if (Json.Bool(data, "people_pending"))
-        { try { BindPeople(await Services.Api.Shared.GetAsync("people", new() { ["id"] = id.ToString() })); } catch (ApiException) { } }
+        { try { BindPeople(await Api.Shared.GetAsync("people", new() { ["id"] = id.ToString() })); } catch (ApiException) { } }
     }
     void Build()
     {
@@ -162,7 +161,7 @@ public sealed class TitlePage : PageBase
         var header = new Grid { Height = HeaderHeight(ActualHeight > 0 ? ActualHeight : 860d), ClipToBounds = true };
         headerGrid = header;
         var art = new Border();
-        Services.Images.Paint(art, t.Art, 1600, t.PosterArt, t.Name);
+        Images.Paint(art, t.Art, 1600, t.PosterArt, t.Name);
         header.Children.Add(art);
         /// <summary>The muted trailer plays inside the header.</summary>
         var trailerSlot = new Grid { Tag = "trailer-slot" };
@@ -190,7 +189,7 @@ public sealed class TitlePage : PageBase
         grid.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
         var post = new Border { Width = 250, Height = 375, CornerRadius = new(16), VerticalAlignment = VerticalAlignment.Bottom, BorderBrush = Ui.GetBrush("Line2"), BorderThickness = new(1),
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 50, ShadowDepth = 18, Opacity = .7, Color = Colors.Black } };
-        Services.Images.Paint(post, t.PosterArt, 500, t.Backdrop, t.Name);
+        Images.Paint(post, t.PosterArt, 500, t.Backdrop, t.Name);
         grid.Children.Add(post);
         var info = new StackPanel { Margin = new(40, 0, 0, 0), VerticalAlignment = VerticalAlignment.Bottom, MaxWidth = 820, HorizontalAlignment = HorizontalAlignment.Left };
         int episodeCount = Json.Int(d, "episode_count", 0);
@@ -430,7 +429,7 @@ public sealed class TitlePage : PageBase
         episodes.Children.Add(new Ring(40d, true) { HorizontalAlignment = HorizontalAlignment.Left, Margin = new(10) });
         try
         {
-            var d = await Services.Api.Shared.GetAsync("episodes", new() { ["id"] = id.ToString(), ["season"] = season.ToString() });
+            var d = await Api.Shared.GetAsync("episodes", new() { ["id"] = id.ToString(), ["season"] = season.ToString() });
             if (wanted != season) return;
             episodes.Children.Clear();
             var items = Json.Arr(d, "items").Select(EpisodeModel.From).ToList();
@@ -541,7 +540,7 @@ public sealed class TitlePage : PageBase
     /// <summary>Loads a face photo and fades it in over the disc.</summary>
     static async Task LoadFace(Ellipse pic, TextBlock ini, string url)
     {
-        var bmp = await Services.Images.GetAsync(url, 240);
+        var bmp = await Images.GetAsync(url, 240);
         if (bmp is null) return;
         pic.Fill = new ImageBrush(bmp) { Stretch = Stretch.UniformToFill };
         pic.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(300)));

@@ -8,9 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using ElriLor.Windows.UI;
-using WBrush = System.Windows.Media.Brush;
-using WColor = System.Windows.Media.Color;
-using WBrushes = System.Windows.Media.Brushes;
 
 namespace ElriLor.Windows.Services;
 
@@ -206,7 +203,7 @@ public static class Images
         }
         var brush = new ImageBrush(bmp) { Stretch = Stretch.UniformToFill, AlignmentY = AlignmentY.Top, Opacity = 0 };
         target.Background = brush;
-        brush.BeginAnimation(WBrush.OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(260)));
+        brush.BeginAnimation(Brush.OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(260)));
     }
 
     /// <summary>Sized gold ring centred on the loading tile; already-recycled cells skip it.</summary>
@@ -244,7 +241,7 @@ public static class Images
 
     /// <summary>Deterministic saturated hero gradient per title hue —
     /// a dead poster must never show a flat grey box.</summary>
-    public static WBrush TitleGradient(string? title)
+    public static Brush TitleGradient(string? title)
     {
         float[] hues = { 210, 265, 330, 18, 160, 190, 40, 290 };
         int hash = 0;
@@ -256,12 +253,12 @@ public static class Images
         var brush = new LinearGradientBrush { StartPoint = new System.Windows.Point(0, 0), EndPoint = new System.Windows.Point(1, 1) };
         brush.GradientStops.Add(new GradientStop(Hsv(h, 0.62, 0.62), 0));
         brush.GradientStops.Add(new GradientStop(Hsv((h + 28) % 360, 0.70, 0.32), 0.55));
-        brush.GradientStops.Add(new GradientStop(WColor.FromRgb(5, 6, 8), 1));
+        brush.GradientStops.Add(new GradientStop(Color.FromRgb(5, 6, 8), 1));
         brush.Freeze();
         return brush;
     }
 
-    private static WColor Hsv(double h, double s, double v)
+    private static Color Hsv(double h, double s, double v)
     {
         // Standard HSV to RGB: c is chroma, x the second component, m lifts all channels to value
         // v.
@@ -275,6 +272,6 @@ public static class Images
             < 300 => (x, 0.0, c),
             _ => (c, 0.0, x),
         };
-        return WColor.FromRgb((byte)((r + m) * 255), (byte)((g + m) * 255), (byte)((b + m) * 255));
+        return Color.FromRgb((byte)((r + m) * 255), (byte)((g + m) * 255), (byte)((b + m) * 255));
     }
 }

@@ -62,7 +62,7 @@ public static class Json
 
     public static IEnumerable<JsonElement> Arr(JsonElement o, string k)
         => o.ValueKind == JsonValueKind.Object && o.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Array
-            ? (IEnumerable<JsonElement>)v.EnumerateArray() : Enumerable.Empty<JsonElement>();
+            ? v.EnumerateArray() : Enumerable.Empty<JsonElement>();
 }
 
 /// <summary>Where this build points and where it keeps its cookies and cache.</summary>

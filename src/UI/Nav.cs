@@ -165,7 +165,7 @@ public abstract class PageBase : UserControl
     protected void ShowError(string title, string message, Func<Task>? retry, string action = "Try again")
     {
         var p = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, MaxWidth = 460 };
-        p.Children!.Add(new TextBlock { Text = "\uE783", FontFamily = Ui.Icons, FontSize = 40, Foreground = Ui.B("Gold"), HorizontalAlignment = HorizontalAlignment.Center });
+        p.Children.Add(new TextBlock { Text = "\uE783", FontFamily = Ui.Icons, FontSize = 40, Foreground = Ui.B("Gold"), HorizontalAlignment = HorizontalAlignment.Center });
         var h = Ui.Display(title, 34);
         h.TextAlignment = TextAlignment.Center;
         h.Margin = new Thickness(0, 14, 0, 8);

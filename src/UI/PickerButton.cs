@@ -137,11 +137,11 @@ public sealed class PickerButton : Button
         // Sits outside the grid, so its margin replaces the chip margin to line up with the header
         // text.
         all.Margin = new Thickness(0, 14, 0, 0);
-        stack.Children!.Add(all);
+        stack.Children.Add(all);
         foreach (var v in values) grid.Children.Add(Chip(v, v));
         // Caps the chip grid height; long lists scroll inside the card instead of growing the
         // popup.
-        stack.Children!.Add(new ScrollViewer { Content = grid, MaxHeight = 380, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        stack.Children.Add(new ScrollViewer { Content = grid, MaxHeight = 380, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         card.Child = stack;
         pop.Child = card;
         pop.IsOpen = true;
