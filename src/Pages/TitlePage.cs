@@ -59,7 +59,7 @@ public sealed class TitlePage : PageBase
     readonly StackPanel episodes = new();
     readonly WrapPanel seasonTabs = new();
     readonly StackPanel peopleRow = new() { Orientation = Orientation.Horizontal };
-    readonly TextBlock credits = Ui.Text("", 14d, "Muted", null, true);
+    readonly TextBlock credits = Ui.Text("", 14, "Muted", null, true);
     string trailerKey = "";
     bool trailerSkipped;
     bool trailerMuted = true;
@@ -80,7 +80,7 @@ public sealed class TitlePage : PageBase
 
     /// <summary>Close to the viewport, never tiny — and recomputed on window resize so it stays
     /// proportional at any size.</summary>
-    static double HeaderHeight(double page) => Math.Clamp(page * 0.86, 620d, 1100d);
+    static double HeaderHeight(double page) => Math.Clamp(page * 0.86, 620, 1100);
 
     /// <summary>Skeleton of the header so the page has shape while the title loads.</summary>
     void BuildPreview()
@@ -88,41 +88,41 @@ public sealed class TitlePage : PageBase
         col.Children.Clear();
         // Before the first layout ActualHeight is 0, so 860 is used as the page height, which
         // gives a 739.6px header.
-        var header = new Grid { Height = HeaderHeight(ActualHeight > 0 ? ActualHeight : 860d), ClipToBounds = true };
+        var header = new Grid { Height = HeaderHeight(ActualHeight > 0 ? ActualHeight : 860), ClipToBounds = true };
         var art = new Border();
         if (t is not null) Images.Paint(art, t.Art, 1600, t.PosterArt, t.Name);
         else art.Background = Ui.Loading();
         header.Children.Add(art);
         header.Children.Add(new Border { Background = Ui.SideScrim() });
-        header.Children.Add(new Border { Background = Ui.Scrim(0.40d, 1.0d) });
+        header.Children.Add(new Border { Background = Ui.Scrim(0.4, 1) });
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom, HorizontalAlignment = HorizontalAlignment.Left, Margin = new(346, 0, 56, 40) };
         if (t is not null)
         {
-            var title = Ui.Display(t.Name, 68d);
+            var title = Ui.Display(t.Name, 68);
             title.MaxWidth = 820;
             text.Children.Add(title);
         }
         else
         {
-            var titleSkeleton = Ui.Skeleton(420d, 60d, 8d);
+            var titleSkeleton = Ui.Skeleton(420, 60, 8);
             titleSkeleton.HorizontalAlignment = HorizontalAlignment.Left;
             text.Children.Add(titleSkeleton);
         }
         foreach (var w in new[] { 260d, 560d, 520d, 300d })
         {
-            var line = Ui.Skeleton(w, 14d, 6d);
+            var line = Ui.Skeleton(w, 14, 6);
             line.HorizontalAlignment = HorizontalAlignment.Left;
             line.Margin = new(0, 14, 0, 0);
             text.Children.Add(line);
         }
-        var buttons = Ui.Skeleton(420d, 46d, 12d);
+        var buttons = Ui.Skeleton(420, 46, 12);
         buttons.HorizontalAlignment = HorizontalAlignment.Left;
         buttons.Margin = new(0, 24, 0, 0);
         text.Children.Add(buttons);
         header.Children.Add(text);
         Border post;
         if (t is not null) { post = new() { Width = 250, Height = 375, CornerRadius = new(16) }; Images.Paint(post, t.PosterArt, 500, t.Backdrop, t.Name); }
-        else post = Ui.Skeleton(250d, 375d, 16d);
+        else post = Ui.Skeleton(250, 375, 16);
         post.HorizontalAlignment = HorizontalAlignment.Left;
         post.VerticalAlignment = VerticalAlignment.Bottom;
         post.Margin = new(56, 0, 0, 40);
@@ -141,13 +141,13 @@ public sealed class TitlePage : PageBase
         t = CatalogItem.From(data);
         // Liked is set from "likes.mine" equal to 1; any other value, or a missing likes object,
         // leaves it at whatever CatalogItem.From produced.
-        if (Json.Obj(data, "likes") is { } lk) t.Liked = Json.Int(lk, "mine", 0) == 1;
+        if (Json.Obj(data, "likes") is { } lk) t.Liked = Json.Int(lk, "mine") == 1;
         Build();
         // Build must run first: SetTrailer needs headerGrid and the trailer button that Build
         // creates.
-        SetTrailer(Json.Str(data, "trailer", ""));
+        SetTrailer(Json.Str(data, "trailer"));
         if (Json.Bool(data, "trailer_pending"))
-        { try { SetTrailer(Json.Str(await Api.Shared.GetAsync("trailer", new() { ["id"] = id.ToString() }), "trailer", "")); } catch (ApiException) { } }
+        { try { SetTrailer(Json.Str(await Api.Shared.GetAsync("trailer", new() { ["id"] = id.ToString() }), "trailer")); } catch (ApiException) { } }
         if (Json.Bool(data, "people_pending"))
         { try { BindPeople(await Api.Shared.GetAsync("people", new() { ["id"] = id.ToString() })); } catch (ApiException) { } }
     }
@@ -158,26 +158,26 @@ public sealed class TitlePage : PageBase
         var d = data; var t = this.t!;
         col.Children.Clear();
 
-        var header = new Grid { Height = HeaderHeight(ActualHeight > 0 ? ActualHeight : 860d), ClipToBounds = true };
+        var header = new Grid { Height = HeaderHeight(ActualHeight > 0 ? ActualHeight : 860), ClipToBounds = true };
         headerGrid = header;
         var art = new Border();
         Images.Paint(art, t.Art, 1600, t.PosterArt, t.Name);
         header.Children.Add(art);
-        /// <summary>The muted trailer plays inside the header.</summary>
+        // The muted trailer plays inside the header.
         var trailerSlot = new Grid { Tag = "trailer-slot" };
         header.Children.Add(trailerSlot);
-        /// <summary>Mute toggle top-right: the trailer starts muted, so this is how the user
-        /// opts into its sound.</summary>
+        // Mute toggle top-right: the trailer starts muted, so this is how the user
+        // opts into its sound.
         muteBtn = Ui.Ghost("", () => { ToggleMute(); return Task.CompletedTask; }, "\uE74F");
-        muteBtn.Width = 46d; muteBtn.Padding = new(0);
+        muteBtn.Width = 46; muteBtn.Padding = new(0);
         muteBtn.Visibility = Visibility.Collapsed;
         muteBtn.HorizontalAlignment = HorizontalAlignment.Right;
         muteBtn.VerticalAlignment = VerticalAlignment.Top;
         muteBtn.Margin = new(0, 28, 36, 0);
         muteBtn.ToolTip = "Trailer sound";
         header.Children.Add(new Border { Background = Ui.SideScrim() });
-        header.Children.Add(new Border { Background = Ui.Scrim(0.40d, 1.0d) });
-        /// <summary>Back is absolute top-left.</summary>
+        header.Children.Add(new Border { Background = Ui.Scrim(0.4, 1) });
+        // Back is absolute top-left.
         var back = Ui.Ghost("Back", () => { Nav.Back(); return Task.CompletedTask; }, "\uE72B");
         back.HorizontalAlignment = HorizontalAlignment.Left;
         back.VerticalAlignment = VerticalAlignment.Top;
@@ -192,64 +192,64 @@ public sealed class TitlePage : PageBase
         Images.Paint(post, t.PosterArt, 500, t.Backdrop, t.Name);
         grid.Children.Add(post);
         var info = new StackPanel { Margin = new(40, 0, 0, 0), VerticalAlignment = VerticalAlignment.Bottom, MaxWidth = 820, HorizontalAlignment = HorizontalAlignment.Left };
-        int episodeCount = Json.Int(d, "episode_count", 0);
+        int episodeCount = Json.Int(d, "episode_count");
         info.Children.Add(Ui.Eyebrow(t.IsSeries ? "TV series" + (episodeCount > 0 ? $" · {episodeCount} episodes" : "") : "Movie", "Gold"));
-        info.Children.Add(Ui.Display(t.Name, 68d));
+        info.Children.Add(Ui.Display(t.Name, 68));
         var meta = new List<string>();
         if (t.RatingText.Length > 0) meta.Add(t.RatingText + (t.RatingCount > 0 ? $"  ({t.RatingCount:N0} votes)" : ""));
         if (t.Year.Length > 0) meta.Add(t.Year);
         if (t.Runtime.Length > 0) meta.Add(t.Runtime);
-        if (Json.Str(d, "language", "").Length > 0) meta.Add(Json.Str(d, "language", ""));
-        var metaLine = Ui.Text(string.Join("   ·   ", meta), 15d, "Soft", null, false);
+        if (Json.Str(d, "language").Length > 0) meta.Add(Json.Str(d, "language"));
+        var metaLine = Ui.Text(string.Join("   ·   ", meta), 15, "Soft");
         metaLine.Margin = new(0, 10, 0, 12);
         info.Children.Add(metaLine);
         var genres = new WrapPanel();
         foreach (var g in t.Genres.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
             genres.Children.Add(Ui.Pill(g, "Surface", "Soft"));
         info.Children.Add(genres);
-        /// <summary>Bold stats line: likes, new episodes, new on the service.</summary>
+        // Bold stats line: likes, new episodes, new on the service.
         var stats = new List<string>();
         // The percent is shown only when there is at least one up or down vote, so a title with no
         // votes never shows "0% liked it".
-        if (Json.Obj(d, "likes") is { } likes && Json.Int(likes, "up", 0) + Json.Int(likes, "down", 0) > 0)
-            stats.Add($"{Json.Int(likes, "percent", 0)}% liked it");
-        if (Json.Int(d, "new_episodes", 0) > 0) stats.Add($"{Json.Int(d, "new_episodes", 0)} new episodes");
+        if (Json.Obj(d, "likes") is { } likes && Json.Int(likes, "up") + Json.Int(likes, "down") > 0)
+            stats.Add($"{Json.Int(likes, "percent")}% liked it");
+        if (Json.Int(d, "new_episodes") > 0) stats.Add($"{Json.Int(d, "new_episodes")} new episodes");
         if (Json.Bool(d, "is_new")) stats.Add("New on SelnoNo");
         if (stats.Count > 0)
         {
-            var line = Ui.Text(string.Join("   ·   ", stats), 14d, "Ok", FontWeights.Bold, false);
+            var line = Ui.Text(string.Join("   ·   ", stats), 14, "Ok", FontWeights.Bold);
             line.Margin = new(0, 4, 0, 4);
             info.Children.Add(line);
         }
-        var desc = Ui.Text(t.Description.Length > 0 ? t.Description : "No description available.", 16d, "Soft", null, true);
+        var desc = Ui.Text(t.Description.Length > 0 ? t.Description : "No description available.", 16, "Soft", null, true);
         desc.Margin = new(0, 8, 0, 0);
         desc.MaxHeight = 100;
         desc.TextTrimming = TextTrimming.CharacterEllipsis;
         info.Children.Add(desc);
         credits.Margin = new(0, 10, 0, 0);
         info.Children.Add(credits);
-        /// <summary>Resume (label "Resume S1 · E3" for series, "Resume" for unfinished movies).</summary>
+        // Resume (label "Resume S1 · E3" for series, "Resume" for unfinished movies).
         JsonElement? resume = Json.Obj(d, "resume");
         // A resume entry counts only past 1 second of position and when it is not finished;
         // otherwise the button reads "Play".
-        bool hasResume = resume is { } rz && Json.Int(rz, "position_seconds", 0) > 1
+        bool hasResume = resume is { } rz && Json.Int(rz, "position_seconds") > 1
             && !Json.Bool(rz, "finished");
         var watchLabel = !hasResume
             ? "Play"
-            : t.IsSeries && resume is { } r && Json.Int(r, "season", 0) > 0
-                ? $"Resume S{Json.Int(r, "season", 0)} · E{Json.Int(r, "episode", 0)}"
+            : t.IsSeries && resume is { } r && Json.Int(r, "season") > 0
+                ? $"Resume S{Json.Int(r, "season")} · E{Json.Int(r, "episode")}"
                 : "Resume";
         // Zero means no episode is given; it is passed to Nav.Play as is.
-        int resumeEp = resume is { } re ? Json.Int(re, "episode_id", 0) : 0;
+        int resumeEp = resume is { } re ? Json.Int(re, "episode_id") : 0;
         save = Ui.Ghost("My List", async () => { await Nav.ToggleSave(t); PaintButtons(); }, "\uE710");
         like = Ui.Ghost("Like", async () => { await Nav.ToggleLike(t); PaintButtons(); }, "\uE8E1");
-        var row = Ui.Row(12d, [
+        var row = Ui.Row(12, [
             Ui.Primary(watchLabel, () => { Nav.Play(t.Id, resumeEp); return Task.CompletedTask; }, "\uE768"),
             save, like,
             trailerBtn = Ui.Ghost("Trailer", () => { PauseTrailer(); Nav.Go(new TrailerPage(trailerKey, t.Name), false); return Task.CompletedTask; }, "\uE714"),
             Ui.Ghost("Copy link", () => { Nav.CopyLink(t); return Task.CompletedTask; }, "\uE71B")]);
         trailerBtn.Visibility = Visibility.Collapsed;   // shown when the title's trailer key lands
-        /// <summary>Action row: watch / resume, save, like, trailer, copy link.</summary>
+        // Action row: watch / resume, save, like, trailer, copy link.
         row.Margin = new(0, 22, 0, 0);
         info.Children.Add(row);
         PaintButtons();
@@ -269,8 +269,8 @@ public sealed class TitlePage : PageBase
                                                 .Where(n => n > 0).ToList();
             // A resume season wins even if it is not in the seasons list. In that case no tab is
             // highlighted, and that season is still what gets loaded.
-            season = resume is { } s && Json.Int(s, "season", 0) > 0
-                ? Json.Int(s, "season", 0)
+            season = resume is { } s && Json.Int(s, "season") > 0
+                ? Json.Int(s, "season")
                 : seasons.FirstOrDefault();
             seasonTabs.Children.Clear();
             foreach (var n in seasons)
@@ -282,16 +282,16 @@ public sealed class TitlePage : PageBase
                 b.Margin = new(0, 0, 8, 8);
                 seasonTabs.Children.Add(b);
             }
-            /// <summary>One season renders no tabs.</summary>
+            // One season renders no tabs.
             if (seasons.Count > 1) body.Children.Add(seasonTabs);
             PaintSeasons();
             episodes.Margin = new(0, 8, 0, 34);
             body.Children.Add(episodes);
             if (seasons.Count == 0)
-                episodes.Children.Add(Ui.Text("Episodes have not been published yet.", 15d, "Muted", null, false));
+                episodes.Children.Add(Ui.Text("Episodes have not been published yet.", 15, "Muted"));
             else _ = LoadEpisodes();
         }
-        /// <summary>Cast &amp; crew strip of person cards with photos.</summary>
+        // Cast & crew strip of person cards with photos.
         var peopleWrap = new StackPanel { Margin = new(0, 0, 0, 34) };
         peopleWrap.Children.Add(Ui.Section("Cast & crew"));
         var scroll = new ScrollViewer { Content = peopleRow, HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
@@ -304,16 +304,16 @@ public sealed class TitlePage : PageBase
         // show the section.
         peopleRow.Tag = peopleWrap;   // BindPeople flips its visibility once people data lands
         var similar = CatalogItem.List(d, "similar");
-        if (similar.Count > 0) body.Children.Add(Cards.Row("More like this", similar, CardKind.Poster, null));
+        if (similar.Count > 0) body.Children.Add(Cards.Row("More like this", similar, CardKind.Poster));
         var reviews = Json.Arr(d, "reviews").ToList();
         body.Children.Add(Ui.Section("Audience reviews"));
-        if (reviews.Count == 0) body.Children.Add(Ui.Text("No reviews yet.", 15d, "Muted", null, false));
+        if (reviews.Count == 0) body.Children.Add(Ui.Text("No reviews yet.", 15, "Muted"));
         foreach (var x in reviews.Take(10))
         {
             var card = new Border { Background = Ui.GetBrush("Surface"), BorderBrush = Ui.GetBrush("Line"), BorderThickness = new(1), CornerRadius = new(14), Padding = new(18), Margin = new(0, 0, 0, 12), MaxWidth = 900, HorizontalAlignment = HorizontalAlignment.Left };
             var sp = new StackPanel();
-            sp.Children.Add(Ui.Row(12d, [Ui.Text(Json.Str(x, "name", ""), 15d, "Text", FontWeights.Bold, false), Ui.Text("★ " + Json.Str(x, "rating", "") + "/10", 14d, "Gold", FontWeights.Bold, false)]));
-            var reviewText = Ui.Text(Json.Str(x, "body", ""), 14d, "Soft", null, true); reviewText.Margin = new(0, 8, 0, 0);
+            sp.Children.Add(Ui.Row(12, [Ui.Text(Json.Str(x, "name"), 15, "Text", FontWeights.Bold), Ui.Text("★ " + Json.Str(x, "rating") + "/10", 14, "Gold", FontWeights.Bold)]));
+            var reviewText = Ui.Text(Json.Str(x, "body"), 14, "Soft", null, true); reviewText.Margin = new(0, 8, 0, 0);
             sp.Children.Add(reviewText); card.Child = sp; body.Children.Add(card);
         }
     }
@@ -334,7 +334,7 @@ public sealed class TitlePage : PageBase
         // stops new trailers on every page once DisableBackgroundTrailers has run.
         if (trailersDisabled || Environment.OSVersion.Version.Build < 17763) return;
         var slot = headerGrid.Children.OfType<Grid>().FirstOrDefault(g => Equals(g.Tag, "trailer-slot")); if (slot is null) return;
-        /// <summary>Delayed so quick hops between pages don't stack WebView2 spin-ups.</summary>
+        // Delayed so quick hops between pages don't stack WebView2 spin-ups.
         await Task.Delay(1400);
         // Trailers turned off, or the page left, during the wait: no view is made. Showing starts
         // a trailer skipped that way when the page comes back.
@@ -343,8 +343,8 @@ public sealed class TitlePage : PageBase
         {
             if (MakeTrailerView() is not { } fw) return;
             trailerView = fw; slot.Children.Add(fw);
-            /// <summary>EnsureCoreWebView2Async is found by reflection and given the player's
-            /// shared environment.</summary>
+            // EnsureCoreWebView2Async is found by reflection and given the player's
+            // shared environment.
             var ensure = fw.GetType().GetMethods().First(mi => mi.Name == "EnsureCoreWebView2Async" && mi.GetParameters().Length >= 1);
             var args = ensure.GetParameters().Select(_ => (object?)null).ToArray();
             args[0] = await PlayerPage.SharedEnv();
@@ -359,7 +359,7 @@ public sealed class TitlePage : PageBase
             // Marking new-window requests as handled keeps links in the embed from opening pop-up
             // windows.
             core.NewWindowRequested += (_, e) => e.Handled = true;
-            /// <summary>The embed's "playing" message fades the clip in and shows the mute toggle.</summary>
+            // The embed's "playing" message fades the clip in and shows the mute toggle.
             core.WebMessageReceived += (_, e) =>
             {
                 // The message is ignored once the view has been dropped or trailers are disabled,
@@ -386,7 +386,7 @@ public sealed class TitlePage : PageBase
             if (v is null) return null;
             // The view starts fully transparent and ignores hit-testing, so clicks in the header
             // reach the controls and the art shows until the "playing" message fades the clip in.
-            v.Opacity = 0d; v.IsHitTestVisible = false;
+            v.Opacity = 0; v.IsHitTestVisible = false;
             return v;
         }
         catch { return null; }
@@ -394,7 +394,7 @@ public sealed class TitlePage : PageBase
     void ToggleMute()
     {
         trailerMuted = !trailerMuted;
-        /// <summary>trailer_embed.php exposes the YouTube command API as commands, not raw scripts.</summary>
+        // trailer_embed.php exposes the YouTube command API as commands, not raw scripts.
         trailerCore?.ExecuteScriptAsync(trailerMuted ? "cmd('mute')" : "cmd('unMute')");
         if (muteBtn is not null) Ui.Glyph(muteBtn, trailerMuted ? "\uE74F" : "\uE767");   // volume-on
     }
@@ -417,7 +417,7 @@ public sealed class TitlePage : PageBase
     void PaintSeasons()
     {
         foreach (object o in seasonTabs.Children)
-            if (o is Button b) { b.Style = Ui.GetStyle((int)b.Tag == season ? "Primary" : "Chip"); b.Height = 40d; }
+            if (o is Button b) { b.Style = Ui.GetStyle((int)b.Tag == season ? "Primary" : "Chip"); b.Height = 40; }
     }
     async Task LoadEpisodes()
     {
@@ -425,22 +425,22 @@ public sealed class TitlePage : PageBase
         // another tab are dropped, so the last selection wins.
         int wanted = season;
         episodes.Children.Clear();
-        /// <summary>One loading row while the season's episodes load.</summary>
-        episodes.Children.Add(new Ring(40d, true) { HorizontalAlignment = HorizontalAlignment.Left, Margin = new(10) });
+        // One loading row while the season's episodes load.
+        episodes.Children.Add(new Ring(40) { HorizontalAlignment = HorizontalAlignment.Left, Margin = new(10) });
         try
         {
             var d = await Api.Shared.GetAsync("episodes", new() { ["id"] = id.ToString(), ["season"] = season.ToString() });
             if (wanted != season) return;
             episodes.Children.Clear();
             var items = Json.Arr(d, "items").Select(EpisodeModel.From).ToList();
-            if (items.Count == 0) episodes.Children.Add(Ui.Text("No published episodes in this season.", 15d, "Muted", null, false));
+            if (items.Count == 0) episodes.Children.Add(Ui.Text("No published episodes in this season.", 15, "Muted"));
             foreach (var e in items) episodes.Children.Add(EpisodeRow(e));
         }
         catch (ApiException ex)
         {
             if (wanted != season) return;
             episodes.Children.Clear();
-            episodes.Children.Add(Ui.Text("Couldn’t load episodes: " + ex.Message, 15d, "Bad", null, false));
+            episodes.Children.Add(Ui.Text("Couldn’t load episodes: " + ex.Message, 15, "Bad"));
         }
     }
     /// <summary>Episode row: 46px number badge (a check once watched), bold name, 13px status
@@ -462,13 +462,13 @@ public sealed class TitlePage : PageBase
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
         g.Children.Add(badge);
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        text.Children.Add(Ui.Text(e.Name.Length > 0 ? e.Name : "Episode " + e.Number, 16d, "Text", FontWeights.SemiBold, false));
-        text.Children.Add(Ui.Text(e.State.Length > 0 ? e.State : "Episode " + e.Number, 13d, e.Watched ? "Ok" : "Muted", null, false));
+        text.Children.Add(Ui.Text(e.Name.Length > 0 ? e.Name : "Episode " + e.Number, 16, "Text", FontWeights.SemiBold));
+        text.Children.Add(Ui.Text(e.State.Length > 0 ? e.State : "Episode " + e.Number, 13, e.Watched ? "Ok" : "Muted"));
         // Progress is treated as a fraction: 0.5 gives a 180px bar out of 360. The bar is hidden
         // at zero and once the episode is watched.
         if (e.Progress > 0 && !e.Watched)
         {
-            /// <summary>A 3px gold progress bar under the status line.</summary>
+            // A 3px gold progress bar under the status line.
             var track = new Grid { Height = 3, Margin = new(0, 6, 0, 0), MaxWidth = 360, HorizontalAlignment = HorizontalAlignment.Left, Width = 360 };
             track.Children.Add(new Border { Background = Ui.GetBrush("Line2"), CornerRadius = new(2) });
             track.Children.Add(new Border { Background = Ui.GetBrush("Gold"), CornerRadius = new(2), HorizontalAlignment = HorizontalAlignment.Left, Width = 360 * e.Progress });
@@ -494,16 +494,16 @@ public sealed class TitlePage : PageBase
         // An empty payload keeps the current credits and cards, so the first pass from title data
         // does not wipe anything while people are still pending.
         if (cast.Count == 0 && crew.Count == 0) return;   // still enriching
-        /// <summary>Credits summary first (the "Starring: …" / "Director: …" lines).</summary>
+        // Credits summary first (the "Starring: …" / "Director: …" lines).
         var lines = new List<string>();
-        var starring = cast.Select(c => Json.Str(c, "name", "").Trim()).Where(n => n.Length > 0).Take(4).ToList();
+        var starring = cast.Select(c => Json.Str(c, "name").Trim()).Where(n => n.Length > 0).Take(4).ToList();
         if (starring.Count > 0) lines.Add("Starring: " + string.Join(", ", starring));
         foreach (var job in new[] { "Director", "Creator" })
         {
             // Job names must match exactly. Names are not trimmed here, unlike the cast names
             // above.
-            var names = crew.Where(c => Json.Str(c, "job", "") == job)
-                            .Select(c => Json.Str(c, "name", "")).Take(3).ToList();
+            var names = crew.Where(c => Json.Str(c, "job") == job)
+                            .Select(c => Json.Str(c, "name")).Take(3).ToList();
             if (names.Count > 0) lines.Add(job + (names.Count > 1 ? "s" : "") + ": " + string.Join(", ", names));
         }
         credits.Text = string.Join("\n", lines);
@@ -512,9 +512,9 @@ public sealed class TitlePage : PageBase
         // instead of a role.
         foreach (var (p, director) in cast.Take(20).Select(x => (x, false)).Concat(crew.Take(8).Select(x => (x, true))))
         {
-            string name = Json.Str(p, "name", "");
+            string name = Json.Str(p, "name");
             if (name.Trim().Length == 0) continue;
-            /// <summary>Round avatar: initials while the photo streams in.</summary>
+            // Round avatar: initials while the photo streams in.
             var face = new Grid { Width = 116, Height = 116 };
             var disc = new Ellipse { Fill = Ui.Loading(), Stroke = Ui.GetBrush("Line2"), StrokeThickness = 1 };
             face.Children.Add(disc);
@@ -523,14 +523,14 @@ public sealed class TitlePage : PageBase
             face.Children.Add(ini);
             var pic = new Ellipse { Opacity = 0 };
             face.Children.Add(pic);
-            string url = Json.Str(p, "image", "");
+            string url = Json.Str(p, "image");
             // Only https URLs are fetched; any other image leaves the initials showing.
             if (url.StartsWith("https://")) _ = LoadFace(pic, ini, url);
             var cardWrap = new StackPanel { Width = 136, Margin = new(0, 0, 14, 0) };
             cardWrap.Children.Add(face);
-            var nm = Ui.Text(name, 14d, "Text", FontWeights.Bold, false); nm.TextAlignment = TextAlignment.Center; nm.Margin = new(0, 10, 0, 0);
+            var nm = Ui.Text(name, 14, "Text", FontWeights.Bold); nm.TextAlignment = TextAlignment.Center; nm.Margin = new(0, 10, 0, 0);
             cardWrap.Children.Add(nm);
-            var role = Ui.Text(Json.Str(p, director ? "job" : "role", ""), 12d, director ? "Gold" : "Muted", null, false);
+            var role = Ui.Text(Json.Str(p, director ? "job" : "role"), 12, director ? "Gold" : "Muted");
             role.TextAlignment = TextAlignment.Center;
             cardWrap.Children.Add(role);
             peopleRow.Children.Add(cardWrap);
