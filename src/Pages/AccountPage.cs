@@ -41,7 +41,7 @@ public sealed class AccountPage : PageBase
                 {
                     // A failed logout call is ignored, so signing out always updates the local
                     // state and re-renders even when the server is unreachable.
-                    try { await Shared.PostAsync("logout", null); } catch (ApiException) { }
+                    try { await Shared.PostAsync("logout"); } catch (ApiException) { }
                     Shared.NotifyAccountChanged();
                     Nav.Toast("Signed out");
                     Render();

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using ElriLor.Windows.Models;
 using ElriLor.Windows.Services;
 using ElriLor.Windows.UI;
@@ -11,13 +12,13 @@ namespace ElriLor.Windows.Pages;
 /// <summary>My List: continue watching, watchlist and watched titles; asks to sign in when signed out.</summary>
 public sealed class LibraryPage : PageBase
 {
-    readonly System.Windows.Controls.StackPanel col = new() { Margin = new Thickness(44, 36, 44, 40) };
+    readonly StackPanel col = new() { Margin = new Thickness(44, 36, 44, 40) };
 
     protected override bool ReloadOnShow => true;   // coming back from a player, show what was just watched
 
     public LibraryPage()
     {
-        Body = new System.Windows.Controls.ScrollViewer { Content = col, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto };
+        Body = new ScrollViewer { Content = col, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
     protected override async Task LoadAsync()
@@ -52,7 +53,7 @@ public sealed class LibraryPage : PageBase
         var continueWatching = history.Where(h => !h.Finished && !Json.Bool(h.Raw, "hidden")).GroupBy(h => h.Id).Select(g => g.First()).Take(20).ToList();
         var watchlist = CatalogItem.List(payload, "watchlist");
 
-        col.Children.Add(new System.Windows.Controls.Border { Height = 24 });
+        col.Children.Add(new Border { Height = 24 });
 
         if (continueWatching.Count > 0)
             col.Children.Add(Cards.Row("Continue watching", continueWatching, CardKind.Wide));

@@ -1,5 +1,8 @@
 using System.IO;
 using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using ElriLor.Windows.Services;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
@@ -22,14 +25,14 @@ public sealed class PlayerPage : PageBase
     private int selected;
     private JsonElement[] sources = [];
 
-    private readonly WebView2 web = new() { Visibility = System.Windows.Visibility.Hidden };
-    private readonly System.Windows.Controls.Grid stage = new() { Background = System.Windows.Media.Brushes.Black };
-    private readonly System.Windows.Controls.Border topBar;
-    private readonly System.Windows.Controls.TextBlock heading = Text(size: 17, weight: System.Windows.FontWeights.Bold),
+    private readonly WebView2 web = new() { Visibility = Visibility.Hidden };
+    private readonly Grid stage = new() { Background = Brushes.Black };
+    private readonly Border topBar;
+    private readonly TextBlock heading = Text(size: 17, weight: FontWeights.Bold),
         sub = Text(size: 13, color: "Muted");
-    private readonly System.Windows.Controls.Button next, watched;
-    private readonly System.Windows.Controls.Grid loader = new() { Background = System.Windows.Media.Brushes.Black };
-    private readonly System.Windows.Controls.TextBlock loaderTitle = Text(size: 16, weight: System.Windows.FontWeights.Bold);
+    private readonly Button next, watched;
+    private readonly Grid loader = new() { Background = Brushes.Black };
+    private readonly TextBlock loaderTitle = Text(size: 16, weight: FontWeights.Bold);
     private bool isVideo, ready;
     private bool embedWatched;
     private string embedHost = "";
@@ -50,67 +53,67 @@ public sealed class PlayerPage : PageBase
         var fullscreen = Ghost("Full screen", () => { Nav.Window?.ToggleFullScreen(); return Task.CompletedTask; }, "\uE740");
         // Both start hidden: next appears once the server reports a next episode, and watched only
         // for embed sources, which cannot report their own end.
-        next.Visibility = watched.Visibility = System.Windows.Visibility.Collapsed;
+        next.Visibility = watched.Visibility = Visibility.Collapsed;
         foreach (var b in new[] { next, watched, fullscreen })
         {
             b.Height = 40; b.FontSize = 13;
-            b.Margin = new System.Windows.Thickness(8, 0, 0, 0);
+            b.Margin = new Thickness(8, 0, 0, 0);
         }
 
-        var bar = new System.Windows.Controls.DockPanel { LastChildFill = true };
-        System.Windows.Controls.DockPanel.SetDock(back, System.Windows.Controls.Dock.Left);
+        var bar = new DockPanel { LastChildFill = true };
+        DockPanel.SetDock(back, Dock.Left);
         bar.Children.Add(back);
         var tools = Row(0, next, watched, fullscreen);
-        System.Windows.Controls.DockPanel.SetDock(tools, System.Windows.Controls.Dock.Right);
+        DockPanel.SetDock(tools, Dock.Right);
         bar.Children.Add(tools);
-        var titles = new System.Windows.Controls.StackPanel
+        var titles = new StackPanel
         {
-            VerticalAlignment = System.Windows.VerticalAlignment.Center,
-            Margin = new System.Windows.Thickness(6, 0, 0, 0)
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(6, 0, 0, 0)
         };
         titles.Children.Add(heading);
         titles.Children.Add(sub);
         bar.Children.Add(titles);
 
-        topBar = new System.Windows.Controls.Border
+        topBar = new Border
         {
             Child = bar,
             Background = GetBrush("Bg"),
-            Padding = new System.Windows.Thickness(12, 10, 16, 10),
+            Padding = new Thickness(12, 10, 16, 10),
             BorderBrush = GetBrush("Line"),
-            BorderThickness = new System.Windows.Thickness(0, 0, 0, 1)
+            BorderThickness = new Thickness(0, 0, 0, 1)
         };
 
-        var loading = new System.Windows.Controls.StackPanel
+        var loading = new StackPanel
         {
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-            VerticalAlignment = System.Windows.VerticalAlignment.Center
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
         };
-        loading.Children.Add(new Ring(76) { HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
-        loaderTitle.Margin = new System.Windows.Thickness(0, 20, 0, 4);
-        loaderTitle.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+        loading.Children.Add(new Ring(76) { HorizontalAlignment = HorizontalAlignment.Center });
+        loaderTitle.Margin = new Thickness(0, 20, 0, 4);
+        loaderTitle.HorizontalAlignment = HorizontalAlignment.Center;
         loading.Children.Add(loaderTitle);
-        var loadingLabel = Text("LOADING", 11, "Muted", System.Windows.FontWeights.Bold);
-        loadingLabel.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+        var loadingLabel = Text("LOADING", 11, "Muted", FontWeights.Bold);
+        loadingLabel.HorizontalAlignment = HorizontalAlignment.Center;
         loading.Children.Add(loadingLabel);
         loader.Children.Add(loading);
 
         stage.Children.Add(web);
         stage.Children.Add(loader);
 
-        var root = new System.Windows.Controls.Grid();
-        root.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = System.Windows.GridLength.Auto });
-        root.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
+        var root = new Grid();
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         root.Children.Add(topBar);
-        System.Windows.Controls.Grid.SetRow(stage, 1);
+        Grid.SetRow(stage, 1);
         root.Children.Add(stage);
 
-        Background = System.Windows.Media.Brushes.Black;
+        Background = Brushes.Black;
         Body = root;
     }
 
     public void SetChrome(bool show) => topBar.Visibility =
-        show ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        show ? Visibility.Visible : Visibility.Collapsed;
 
     protected override async Task LoadAsync()
     {
@@ -131,14 +134,14 @@ public sealed class PlayerPage : PageBase
 
         // A next_episode of zero or less means there is none, and also turns off the in-page
         // countdown through hasNext.
-        next.Visibility = nextEpisode > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        next.Visibility = nextEpisode > 0 ? Visibility.Visible : Visibility.Collapsed;
 
         sources = Json.Arr(data, "sources").ToArray();
         // With no sources the WebView is never created, and the loader is hidden so only the error
         // shows.
         if (sources.Length == 0)
         {
-            loader.Visibility = System.Windows.Visibility.Collapsed;
+            loader.Visibility = Visibility.Collapsed;
             ShowError("Playback isn’t available yet",
                 "No media source has been added for this " + (episode > 0 ? "episode." : "movie."),
                 () => { Nav.Back(); return Task.CompletedTask; }, "Back");
@@ -192,8 +195,8 @@ public sealed class PlayerPage : PageBase
         {
             if (!isVideo)
             {
-                web.Visibility = System.Windows.Visibility.Visible;
-                loader.Visibility = System.Windows.Visibility.Collapsed;
+                web.Visibility = Visibility.Visible;
+                loader.Visibility = Visibility.Collapsed;
             }
         };
 
@@ -234,12 +237,12 @@ public sealed class PlayerPage : PageBase
         }
 
         isVideo = Json.Str(source, "kind") != "embed";
-        watched.Visibility = isVideo ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+        watched.Visibility = isVideo ? Visibility.Collapsed : Visibility.Visible;
 
         if (isVideo)
         {
-            loader.Visibility = System.Windows.Visibility.Collapsed;
-            web.Visibility = System.Windows.Visibility.Visible;
+            loader.Visibility = Visibility.Collapsed;
+            web.Visibility = Visibility.Visible;
             web.NavigateToString(VideoHtml(url, Json.Str(source, "subtitle_url"), position));
         }
         else
@@ -247,8 +250,8 @@ public sealed class PlayerPage : PageBase
             // Set before Navigate so the NavigationStarting filter already knows the host when the
             // first request for this url arrives.
             embedHost = new Uri(url).Host.ToLowerInvariant();
-            loader.Visibility = System.Windows.Visibility.Visible;
-            web.Visibility = System.Windows.Visibility.Hidden;
+            loader.Visibility = Visibility.Visible;
+            web.Visibility = Visibility.Hidden;
             web.CoreWebView2.Navigate(url);
             _ = RecordStarted();
         }
@@ -263,7 +266,7 @@ public sealed class PlayerPage : PageBase
             Select(selected + 1, Math.Max(0, lastPos));
             return;
         }
-        loader.Visibility = System.Windows.Visibility.Collapsed;
+        loader.Visibility = Visibility.Collapsed;
         ShowError("This title can’t be played right now",
             "Every source failed to load. Try again later or report it from the title page.",
             () => { Select(0, lastPos); return Task.CompletedTask; }, "Try again");
