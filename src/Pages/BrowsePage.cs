@@ -60,10 +60,8 @@ public class BrowsePage : PageBase
         filters.Children.Add(yearPick);
         foreach (var (k, l) in new[] { ("latest", "Recently added"), ("rating", "Top rated"), ("year", "Newest release"), ("az", "A–Z") })
         {
-            var key = k;
-            // Chip callbacks capture a per-iteration copy of the key, and the clicked chip's
-            // highlight is repainted before reloading.
-            var c = Ui.Chip(l, () => { sort = key; PaintSorts(); return Reload(); });
+            // The clicked chip's highlight is repainted before reloading.
+            var c = Ui.Chip(l, () => { sort = k; PaintSorts(); return Reload(); });
             c.Tag = k; c.Margin = new(0, 0, 8, 10);
             sorts.Children.Add(c);
         }

@@ -119,8 +119,8 @@ public sealed class HomePage : PageBase
         // and the extra row is skipped.
         var activity = Json.Str(d, "top10_source") == "activity";
         Row(activity ? "Top 10 this week" : "Top rated", CatalogItem.List(d, "top10"), CardKind.Rank);
-        if (Json.Obj(d, "because") is { } bec)
-            Row($"Because you watched {Json.Str(bec, "seed_title")}", CatalogItem.List(bec, "items"), CardKind.Wide);
+        if (Json.Obj(d, "because") is { } because)
+            Row($"Because you watched {Json.Str(because, "seed_title")}", CatalogItem.List(because, "items"), CardKind.Wide);
         Row("TV series", CatalogItem.List(d, "series"), all: () => NavigateToTab("series"));
         if (activity) Row("Top rated", CatalogItem.List(d, "top"));
 

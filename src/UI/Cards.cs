@@ -101,7 +101,7 @@ public static class Cards
                 Margin = new Thickness(kind == CardKind.Rank ? 70 : 0, 2, 0, 0) });
         }
         Ui.Hover(root, inner);
-        root.MouseLeftButtonUp += (_, __) => Nav.OpenTitle(t);
+        root.MouseLeftButtonUp += (_, _) => Nav.OpenTitle(t);
         wrap.Focusable = true;
         wrap.KeyDown += (_, e) => { if (e.Key == Key.Enter) Nav.OpenTitle(t); };
         return wrap;
@@ -154,10 +154,10 @@ public static class Cards
             fadeL.Opacity = moreL ? 1 : 0; fadeR.Opacity = moreR ? 1 : 0;
         }
 
-        container.MouseEnter += (_, __) => UpdateNavigation();
-        container.MouseLeave += (_, __) => UpdateNavigation();
-        scroller.ScrollChanged += (_, __) => UpdateNavigation();
-        scroller.SizeChanged += (_, __) => UpdateNavigation();
+        container.MouseEnter += (_, _) => UpdateNavigation();
+        container.MouseLeave += (_, _) => UpdateNavigation();
+        scroller.ScrollChanged += (_, _) => UpdateNavigation();
+        scroller.SizeChanged += (_, _) => UpdateNavigation();
 
         outer.Children.Add(container);
         return outer;
@@ -189,7 +189,7 @@ public static class Cards
                 Background = new SolidColorBrush(Color.FromArgb(230, 16, 17, 21)),
                 Margin = new Thickness(dir < 0 ? -10 : 0, 0, dir > 0 ? -10 : 0, kind == CardKind.Wide ? 0 : 40)
             };
-            b.Click += (_, __) => Smooth(scroller, scroller.HorizontalOffset + dir * Math.Max(400, scroller.ViewportWidth * 0.8));
+            b.Click += (_, _) => Smooth(scroller, scroller.HorizontalOffset + dir * Math.Max(400, scroller.ViewportWidth * 0.8));
             return b;
         }
     }
@@ -200,7 +200,7 @@ public static class Cards
         double from = sv.HorizontalOffset;
         var start = DateTime.Now;
         EventHandler? tick = null;
-        tick = (_, __) =>
+        tick = (_, _) =>
         {
             double t = Math.Min(1, (DateTime.Now - start).TotalMilliseconds / 380.0);
             double eased = 1 - Math.Pow(1 - t, 3);
