@@ -141,7 +141,7 @@ public sealed class TitlePage : PageBase
         t = CatalogItem.From(data);
         // Liked is set from "likes.mine" equal to 1; any other value, or a missing likes object,
         // leaves it at whatever CatalogItem.From produced.
-        if (Json.Obj(data, "likes") is { } lk) t.Liked = Json.Int(lk, "mine") == 1;
+        if (Json.Obj(data, "likes") is { } likes) t.Liked = Json.Int(likes, "mine") == 1;
         Build();
         // Build must run first: SetTrailer needs headerGrid and the trailer button that Build
         // creates.
